@@ -1,0 +1,48 @@
+using System.Linq;
+using Xunit;
+
+namespace Ion.Tests
+{
+    public class LoginTests : ServerTest
+    {
+        [Fact]
+        public void ConnectGivesHelloAndKnownVersionsGetTheKey()
+        {
+            using (Client client = new Client())
+            {
+                Assert.Equal("HELLO\r", client.Next());
+                client.Send("VERSIONCHECK client001");
+                Assert.Empty(client.Sync());
+                client.Send("VERSIONCHECK client002");
+                Assert.Equal(new[] { "ENCRYPTION_OFF", "SECRET_KEY\r1337" }, client.Sync());
+            }
+        }
+
+        [Fact]
+        public void LoginWithZeroGivesTheLobby()
+        {
+            string name = NewUser();
+            using (Client client = new Client())
+            {
+                client.Expect("HELLO");
+                client.Send("LOGIN " + name + " pw 0");
+                Assert.StartsWith("OBJECTS WORLD 0 lobby_a", client.Next());
+                Assert.StartsWith("HEIGHTMAP", client.Next());
+                Assert.Equal("USERS\r " + name + " hd-1 3 5 0 hi", client.Next());
+                Assert.Equal("STATUS \r" + name + " 12,27,1,0,0/mod 0/", client.Next());
+            }
+        }
+
+        [Fact]
+        public void WrongPasswordIsRefused()
+        {
+            string name = NewUser();
+            using (Client client = new Client())
+            {
+                client.Expect("HELLO");
+                client.Send("LOGIN " + name + " nope 0");
+                Assert.Equal(new[] { "ERROR: login incorrect" }, client.Sync());
+            }
+        }
+    }
+}
