@@ -1,4 +1,5 @@
 using System.Linq;
+using Ion.Users;
 using Xunit;
 
 namespace Ion.Tests
@@ -43,6 +44,16 @@ namespace Ion.Tests
                 client.Send("LOGIN " + name + " nope 0");
                 Assert.Equal(new[] { "ERROR: login incorrect" }, client.Sync());
             }
+        }
+
+        [Fact]
+        public void ClosedOrResetClientIsRemovedWithItsUser()
+        {
+            string closing = NewUser(), resetting = NewUser();
+            LoggedIn(closing, true).Dispose();
+            LoggedIn(resetting, true).Reset();
+            Assert.True(NoClientsLeft());
+            Assert.DoesNotContain(Handler.clientObjects, user => user.name == closing || user.name == resetting);
         }
     }
 }

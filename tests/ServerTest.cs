@@ -25,6 +25,9 @@ namespace Ion.Tests
 
         static ServerTest()
         {
+            // The server's socket callbacks share this process's thread pool with the blocking test
+            // clients; a starved pool reads late and so joins two packets into one.
+            ThreadPool.SetMinThreads(50, 50);
             Assert.True(IonEnvironment.Initialize(Settings(Port, 100)));
             Sql("DROP DATABASE ion_test; CREATE DATABASE ion_test; USE ion_test; " + File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "ion.sql")));
         }
@@ -32,8 +35,17 @@ namespace Ion.Tests
         protected ServerTest()
         {
             // The clients of the test before are gone before this one begins.
+            NoClientsLeft();
+        }
+
+        /// <summary>
+        /// Waits up to five seconds for the listener to hold no client; true once it holds none.
+        /// </summary>
+        public static bool NoClientsLeft()
+        {
             for (int i = 0; i < 100 && IonEnvironment.getTcpListener().clientCount > 0; i++)
                 Thread.Sleep(50);
+            return IonEnvironment.getTcpListener().clientCount == 0;
         }
 
         /// <summary>
@@ -69,6 +81,15 @@ namespace Ion.Tests
             string name = "user" + Interlocked.Increment(ref users);
             Sql("INSERT INTO users (name, password, credits, figure, customData, rank) VALUES (@p0, 'pw', @p1, 'figure=hd-1', 'hi', @p2)", name, credits, rank);
             return name;
+        }
+
+        /// <summary>
+        /// Adds a flat of model_a owned by owner, and gives its id.
+        /// </summary>
+        public static int NewRoom(string owner, string pass = "")
+        {
+            Sql("INSERT INTO rooms VALUES (NULL, @p0, @p1, @p2, 'floor1', 0, 'model_a', 'open', @p3, 201, 301)", "flat of " + owner, "desc of " + owner, owner, pass);
+            return (int)Sql("SELECT MAX(id) FROM rooms").Rows[0][0];
         }
 
         /// <summary>
@@ -155,6 +176,15 @@ namespace Ion.Tests
             for (string reply = Next(); reply != "OK"; reply = Next())
                 before.Add(reply ?? throw new XunitException("closed before OK"));
             return before;
+        }
+
+        /// <summary>
+        /// Closes with a reset instead of an orderly close.
+        /// </summary>
+        public void Reset()
+        {
+            socket.LingerState = new LingerOption(true, 0);
+            socket.Close();
         }
 
         public void Dispose()

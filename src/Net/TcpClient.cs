@@ -33,9 +33,10 @@ namespace Ion.Net
 
         public void Disconnect()
         {
-            // Only a socket that still reports itself connected is closed, detached from its user
-            // and removed from the listener.
-            if (socket.Connected)
+            // Only a socket not closed yet is closed, detached from its user and removed from the
+            // listener; one whose connection failed (reset by the peer) no longer reports itself
+            // connected, and is closed too.
+            if (!socket.SafeHandle.IsClosed)
             {
                 socket.Close();
 
