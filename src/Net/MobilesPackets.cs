@@ -54,7 +54,7 @@ namespace Ion.Net
                         Handler.searchflatforuser(packet.Split('/')[1], client);
                         break;
                     case "UINFO_MATCH":
-                        Handler.searchflatforuser(packet.Split('/')[1], client);
+                        Handler.uinfo_match(packet.Split('/')[1], client);
                         break;
                     case "GETFLATINFO":
                         Handler.getflatinfo(client);

@@ -50,16 +50,17 @@ namespace Ion.Net
                 IonEnvironment.getLog().WriteInformation("New connection from : " + s.RemoteEndPoint.ToString());
 
                 // Over the limit, the new socket is closed right after accept and never gets a
-                // TcpClient.
+                // TcpClient; accepting goes on.
                 if (clients.Count >= maxConnections)
                 {
                     s.Close();
-                    return;
                 }
-
-                // The index equals the client count before this add. With 2 clients, the next gets
-                // index 2.
-                clients.Add(new TcpClient(s, this.clientCount));
+                else
+                {
+                    // The index equals the client count before this add. With 2 clients, the next
+                    // gets index 2.
+                    clients.Add(new TcpClient(s, this.clientCount));
+                }
             }
             catch (Exception ex)
             {

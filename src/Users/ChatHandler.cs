@@ -50,7 +50,7 @@ namespace Ion.Users
         public static void whisper(string msg, TcpClient client)
         {
             msg = chatFilter(msg, 3, client);
-            client.userObject.sendToUser(msg.Split(' ')[1], "WHISPER" + '\r' + client.userObject.name + " " + msg.Substring(msg.Split(' ')[0].Length + 1));
+            client.userObject.sendToUser("WHISPER" + '\r' + client.userObject.name + " " + msg.Substring(msg.Split(' ')[0].Length + 1), msg.Split(' ')[0]);
         }
 
         private static bool parseCommands(string msg, TcpClient client)

@@ -423,7 +423,7 @@ namespace Ion.Users
                         {
                             if ((String)dataRow["owner"] != client.userObject.name && client.userObject.has_special_rights != 1)
                             {
-                                if ((String)dataRow["pass"] == packet.Split('/')[1])
+                                if ((String)dataRow["pass"] == packet.Split('/')[2])
                                 {
                                     allowed = true;
                                 }
@@ -454,7 +454,7 @@ namespace Ion.Users
 
                 DataTable dt = null;
                 //Query
-                dt = databaseClient.ReadDataTable("SELECT * FROM rooms WHERE id = 1 LIMIT 1");
+                dt = databaseClient.ReadDataTable("SELECT * FROM rooms WHERE id = @gotoroom LIMIT 1");
 
                 if (dt == null)
                     return;

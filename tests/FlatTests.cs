@@ -1,0 +1,61 @@
+using System.Collections.Generic;
+using Xunit;
+
+namespace Ion.Tests
+{
+    public class FlatTests : ServerTest
+    {
+        [Fact]
+        public void TryFlatLetsInOwnerSpecialRightsAndRightPasswordOnly()
+        {
+            string owner = NewUser();
+            int open = NewRoom(owner);
+            int locked = NewRoom(owner, "sesame");
+            string[] tries = { owner + " /" + locked + "/x", NewUser(1) + " /" + locked + "/x", NewUser() + " /" + open + "/", NewUser() + " /" + locked + "/sesame" };
+            foreach (string knock in tries)
+                using (Client client = LoggedIn(knock.Split(' ')[0]))
+                {
+                    client.Send("TRYFLAT " + knock.Split(' ')[1]);
+                    Assert.Equal(new[] { "FLAT_LETIN" }, client.Sync());
+                }
+            using (Client client = LoggedIn(NewUser()))
+            {
+                client.Send("TRYFLAT /" + locked + "/wrong");
+                Assert.Null(client.Next());
+            }
+        }
+
+        [Fact]
+        public void GotoFlatShowsTheRoomAskedFor()
+        {
+            string owner = NewUser(), guest = NewUser();
+            NewRoom(guest);
+            int room = NewRoom(owner);
+            Sql("INSERT INTO roomitems VALUES (NULL, @p0, 'chair_wood', 4, 6, '1 1', 2, '0,0,0', 'Chair', 'A wooden chair')", room);
+            using (Client client = LoggedIn(owner))
+            using (Client other = LoggedIn(guest))
+            {
+                client.Send("TRYFLAT /" + room + "/");
+                client.Expect("FLAT_LETIN");
+                client.Send("GOTOFLAT /" + room);
+                Assert.Equal("ROOM_READY\rdesc of " + owner, client.Next());
+                Assert.Equal("FLATPROPERTY\rwallpaper/201\r", client.Next());
+                Assert.Equal("FLATPROPERTY\rfloor/301\r", client.Next());
+                Assert.Equal("YOUAREOWNER", client.Next());
+                Assert.StartsWith("HEIGHTMAP\r0000000000\r", client.Next());
+                Assert.Equal("OBJECTS WORLD 0 model_a", client.Next());
+                Assert.EndsWith(",chair_wood 4 6 1 1 2 0.0 0,0,0 /Chair/A wooden chair/", client.Next());
+                Assert.StartsWith("ITEMS", client.Next());
+                Assert.Equal("STATUS \r" + owner + " 0,0,99,2,2/flatctrl useradmin/mod 0/", client.Expect("STATUS"));
+
+                other.Send("TRYFLAT /" + room + "/");
+                other.Expect("FLAT_LETIN");
+                other.Send("GOTOFLAT /" + room);
+                List<string> replies = other.Sync();
+                Assert.Equal("ROOM_READY\rdesc of " + owner, replies[0]);
+                Assert.DoesNotContain("YOUAREOWNER", replies);
+                Assert.Contains("USERS\r " + owner + " hd-1 3 5 0 hi", replies);
+            }
+        }
+    }
+}
