@@ -57,5 +57,41 @@ namespace Ion.Tests
                 Assert.Contains("USERS\r " + owner + " hd-1 3 5 0 hi", replies);
             }
         }
+    
+        [Fact]
+        public void WalkLookAndDanceSendStatus()
+        {
+            string name = NewUser();
+            using (Client client = LoggedIn(name, true))
+            {
+                client.Send("MOVE 13 26");
+                Assert.Equal("STATUS \r" + name + " 12,27,0,1,1/mv 13,26,0/", client.Next());
+                Assert.Equal("STATUS \r" + name + " 13,26,0,1,1/", client.Next());
+                client.Send("LOOKTO 12 26");
+                Assert.Equal("STATUS\r" + name + " 13,26,0,6,6/", client.Next());
+                client.Send("DANCE");
+                Assert.Equal("STATUS\r" + name + " 13,26,0,2,2/dance/", client.Next());
+                client.Send("STOP DANCE");
+                Assert.Equal("STATUS\r" + name + " 13,26,0,2,2/", client.Next());
+            }
+        }
+
+        [Fact]
+        public void GoAwayLowersTheCountsAndDisconnects()
+        {
+            string name = NewUser();
+            int room = NewRoom(name);
+            using (Client client = LoggedIn(name))
+            {
+                client.Send("TRYFLAT /" + room + "/");
+                client.Expect("FLAT_LETIN");
+                Assert.Equal(1, Sql("SELECT inroom FROM rooms WHERE id = @p0", room).Rows[0][0]);
+                client.Send("GOAWAY");
+                Assert.Equal("STATUS \r" + name + " 0,0,99,2,2/mod 0/", client.Next());
+                Assert.Null(client.Next());
+            }
+            Assert.Equal(0, Sql("SELECT inroom FROM rooms WHERE id = @p0", room).Rows[0][0]);
+            Assert.Equal(0, Sql("SELECT inroom FROM users WHERE name = @p0", name).Rows[0][0]);
+        }
     }
 }

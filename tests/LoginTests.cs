@@ -55,5 +55,21 @@ namespace Ion.Tests
             Assert.True(NoClientsLeft());
             Assert.DoesNotContain(Handler.clientObjects, user => user.name == closing || user.name == resetting);
         }
+    
+        [Fact]
+        public void AcceptedUnknownAndBrokenPackets()
+        {
+            using (Client client = new Client())
+            {
+                client.Expect("HELLO");
+                foreach (string packet in new[] { "KEYENCRYPTED x", "CLIENTIP 10.0.0.1", "UNIQUEMACHINEID x", "GETADFORME x", "BOGUS" })
+                {
+                    client.Send(packet);
+                    Assert.Empty(client.Sync());
+                }
+                client.Send("MOVE a b");
+                Assert.Null(client.Next());
+            }
+        }
     }
 }
