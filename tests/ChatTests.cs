@@ -34,6 +34,18 @@ namespace Ion.Tests
                 client.Send("SHOUT hey");
                 Assert.Equal("SHOUT\r" + name + " hey", other.Next());
             }
+            string host = NewUser(), elsewhere = NewUser();
+            using (Client client = LoggedIn(host))
+            using (Client other = LoggedIn(elsewhere))
+            {
+                client.Send("TRYFLAT /" + NewRoom(host) + "/");
+                client.Expect("FLAT_LETIN");
+                other.Send("TRYFLAT /" + NewRoom(elsewhere) + "/");
+                other.Expect("FLAT_LETIN");
+                client.Send("CHAT in my flat");
+                Assert.Equal("CHAT\r" + host + " in my flat", client.Next());
+                Assert.Empty(other.Sync());
+            }
             DataTable logs = Sql("SELECT message, type FROM chatlogs WHERE userid = (SELECT id FROM users WHERE name = @p0)", name);
             Assert.Equal(new[] { "oh bleep/1", "hey/2" }, logs.Rows.Cast<DataRow>().Select(row => row[0] + "/" + row[1]));
         }

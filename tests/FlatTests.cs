@@ -18,11 +18,16 @@ namespace Ion.Tests
                     client.Send("TRYFLAT " + knock.Split(' ')[1]);
                     Assert.Equal(new[] { "FLAT_LETIN" }, client.Sync());
                 }
-            using (Client client = LoggedIn(NewUser()))
-            {
-                client.Send("TRYFLAT /" + locked + "/wrong");
-                Assert.Null(client.Next());
-            }
+            string refused = NewUser();
+            foreach (string knock in new[] { "/wrong", "" })
+                using (Client client = LoggedIn(refused))
+                {
+                    client.Send("TRYFLAT /" + locked + knock);
+                    Assert.Null(client.Next());
+                }
+            // Only the three let in were counted.
+            Assert.Equal(3, Sql("SELECT inroom FROM rooms WHERE id = @p0", locked).Rows[0][0]);
+            Assert.Equal(0, Sql("SELECT inroom FROM users WHERE name = @p0", refused).Rows[0][0]);
         }
 
         [Fact]

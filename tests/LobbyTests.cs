@@ -75,6 +75,12 @@ namespace Ion.Tests
                 Sql("UPDATE rooms SET inroom = 1000 WHERE id = @p0", room);
                 client.Send("SEARCHBUSYFLATS");
                 Assert.StartsWith("BUSY_FLAT_RESULTS 1" + listed + "127.0.0.1/127.0.0.1/91/1000/null/\r", client.Next());
+                using (Client other = LoggedIn(NewUser()))
+                {
+                    other.Send("DELETEFLAT /" + room);
+                    other.Sync();
+                }
+                Assert.Single(Sql("SELECT id FROM rooms WHERE id = @p0", room).Rows);
                 client.Send("DELETEFLAT /" + room);
                 client.Sync();
                 client.Send("SEARCHFLATFORUSER /" + name);
@@ -85,8 +91,9 @@ namespace Ion.Tests
         [Fact]
         public void FavouriteRoomsAreAddedListedAndDeleted()
         {
-            string name = NewUser();
+            string name = NewUser(), other = NewUser();
             int room = NewRoom(NewUser());
+            Sql("INSERT INTO favrooms VALUES (NULL, @p0, @p1)", other, room);
             using (Client client = LoggedIn(name))
             {
                 client.Send("ADD_FAVORITE_ROOM " + room);
@@ -98,6 +105,7 @@ namespace Ion.Tests
                 client.Send("GET_FAVORITE_ROOMS " + name);
                 Assert.Equal("BUSY_FLAT_RESULTS 1", client.Next());
             }
+            Assert.Single(Sql("SELECT id FROM favrooms WHERE user = @p0", other).Rows);
         }
     }
 }

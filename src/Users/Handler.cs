@@ -322,9 +322,10 @@ namespace Ion.Users
             {
                 //Query
                 databaseClient.AddParamWithValue("@flat", flat);
+                databaseClient.AddParamWithValue("@user", client.userObject.name);
 
-                //-----
-                databaseClient.ExecuteQuery("DELETE FROM rooms WHERE id = @flat");
+                //----- only the owner's own room
+                databaseClient.ExecuteQuery("DELETE FROM rooms WHERE id = @flat AND owner = @user");
             }
         }
         public static void get_favorite_rooms(String user, Net.TcpClient client)
@@ -368,7 +369,8 @@ namespace Ion.Users
             using (DatabaseClient databaseClient = IonEnvironment.getDatabase().GetClient())
             {
                 databaseClient.AddParamWithValue("@flat", flat);
-                databaseClient.ExecuteQuery("DELETE FROM favrooms WHERE roomid = @flat LIMIT 1");
+                databaseClient.AddParamWithValue("@user", client.userObject.name);
+                databaseClient.ExecuteQuery("DELETE FROM favrooms WHERE roomid = @flat AND user = @user LIMIT 1");
             }
         }
 
@@ -402,16 +404,6 @@ namespace Ion.Users
                 databaseClient.AddParamWithValue("@inroom", client.userObject.inroom);
                 databaseClient.AddParamWithValue("@userid", client.userObject.uid);
 
-                if (client.userObject.inroom != 0)
-                {
-                    databaseClient.ExecuteQuery("UPDATE rooms SET inroom = inroom - 1 WHERE id = @inroom");
-                    client.userObject.owner = 0;
-                }
-
-                databaseClient.ExecuteQuery("UPDATE users SET inroom = @gotoroom WHERE id = @userid");
-                databaseClient.ExecuteQuery("UPDATE rooms SET inroom = inroom + 1 WHERE id = @gotoroom");
-
-                client.userObject.inroom = gotoroom;
                 try
                 {
                     Boolean allowed = false;
@@ -437,10 +429,27 @@ namespace Ion.Users
                     if (allowed == false)
                     {
                         client.Disconnect();
+                        return;
                     }
                 }
-                catch
-                { }
+                catch (Exception ex)
+                {
+                    // A knock that fails (no password field, say) is refused like a wrong one.
+                    IonEnvironment.getLog().WriteError("Handler->tryflat : " + ex.Message);
+                    client.Disconnect();
+                    return;
+                }
+
+                if (client.userObject.inroom != 0)
+                {
+                    databaseClient.ExecuteQuery("UPDATE rooms SET inroom = inroom - 1 WHERE id = @inroom");
+                    client.userObject.owner = 0;
+                }
+
+                databaseClient.ExecuteQuery("UPDATE users SET inroom = @gotoroom WHERE id = @userid");
+                databaseClient.ExecuteQuery("UPDATE rooms SET inroom = inroom + 1 WHERE id = @gotoroom");
+
+                client.userObject.inroom = gotoroom;
                 client.sendData("FLAT_LETIN");
             }
         }

@@ -89,13 +89,13 @@ namespace Ion.Users
             return (name + " " + figure.Replace("figure=", "") + " " + "3 5 0 " + mission);
         }
 
-        // << sends data to everyone in the same room or on the same server with me >>
+        // << sends data to everyone in the same room on the same server with me >>
         public void sendToRoom(string data)
         {
             // The sender matches its own inroom and server, so it also receives the data.
             foreach (UserObject userRoot in Handler.clientObjects)
             {
-                if (userRoot.inroom == inroom || userRoot.server == server)
+                if (userRoot.inroom == inroom && userRoot.server == server)
                 {
                     userRoot.tcpClient.sendData(data);
                 }
