@@ -58,8 +58,13 @@ namespace Ion.Net
                 else
                 {
                     // The index equals the client count before this add. With 2 clients, the next
-                    // gets index 2.
-                    clients.Add(new TcpClient(s, this.clientCount));
+                    // gets index 2. A client whose first send or receive failed has closed already.
+                    TcpClient client = new TcpClient(s, this.clientCount);
+                    lock (clients)
+                    {
+                        if (!client.socket.SafeHandle.IsClosed)
+                            clients.Add(client);
+                    }
                 }
             }
             catch (Exception ex)
@@ -81,7 +86,7 @@ namespace Ion.Net
             clients = null;
         }
 
-        public void removeClient(TcpClient client) { clients.Remove(client); }
+        public void removeClient(TcpClient client) { lock (clients) clients.Remove(client); }
 
         /// <summary>
         /// Removes the i-th client in HashSet enumeration order, which need not match

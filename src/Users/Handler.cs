@@ -74,7 +74,7 @@ namespace Ion.Users
                         if (!clientExists)
                         {
                             client.userObject = newUser;
-                            clientObjects.Add(newUser);
+                            lock (clientObjects) clientObjects.Add(newUser);
                         }
 
 

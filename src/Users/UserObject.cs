@@ -66,7 +66,7 @@ namespace Ion.Users
         {
             // Leaves the shared list before dropping the client, so later broadcasts skip this
             // user.
-            Handler.clientObjects.Remove(this);
+            lock (Handler.clientObjects) Handler.clientObjects.Remove(this);
             tcpClient = null;
         }
 
