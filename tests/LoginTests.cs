@@ -67,6 +67,12 @@ namespace Ion.Tests
                     client.Send(packet);
                     Assert.Empty(client.Sync());
                 }
+                // Packets are cut by their length, whatever each read brings.
+                client.SendRaw("0008STATUSOK0008STATUSOK");
+                Assert.Equal(new[] { "OK", "OK" }, new[] { client.Next(), client.Next() });
+                client.SendRaw("0008STAT");
+                client.SendRaw("USOK");
+                Assert.Equal("OK", client.Next());
                 client.Send("MOVE a b");
                 Assert.Null(client.Next());
             }

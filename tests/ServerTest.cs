@@ -26,7 +26,7 @@ namespace Ion.Tests
         static ServerTest()
         {
             // The server's socket callbacks share this process's thread pool with the blocking test
-            // clients; a starved pool reads late and so joins two packets into one.
+            // clients; a starved pool reads late.
             ThreadPool.SetMinThreads(50, 50);
             Assert.True(IonEnvironment.Initialize(Settings(Port, 100)));
             Sql("DROP DATABASE ion_test; CREATE DATABASE ion_test; USE ion_test; " + File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "ion.sql")));
@@ -119,13 +119,21 @@ namespace Ion.Tests
         }
 
         /// <summary>
-        /// The server takes whatever one read brings as one packet, so each packet waits a little
-        /// for the one before to be read alone.
+        /// Each packet waits a little, so that the packets sent before it, on any client, have been
+        /// handled.
         /// </summary>
         public void Send(string text)
         {
+            SendRaw(text.Length.ToString("D4") + text);
+        }
+
+        /// <summary>
+        /// Sends text as it is, with no length before it.
+        /// </summary>
+        public void SendRaw(string text)
+        {
             Thread.Sleep(100);
-            socket.Send(Encoding.UTF8.GetBytes(text.Length.ToString("D4") + text));
+            socket.Send(Encoding.UTF8.GetBytes(text));
         }
 
         /// <summary>

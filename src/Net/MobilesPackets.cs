@@ -11,8 +11,18 @@ namespace Ion.Net
         {
             try
             {
-                int packetLength = Convert.ToInt32(packet.Substring(0, 4));
-                packet = packet.Substring(4);
+                // One read may end inside a packet or hold several; a part that is not yet a whole
+                // packet waits in client.pending for the next read.
+                packet = client.pending + packet;
+                client.pending = "";
+                int packetLength = packet.Length < 4 ? 0 : Convert.ToInt32(packet.Substring(0, 4));
+                if (packet.Length < 4 + packetLength)
+                {
+                    client.pending = packet;
+                    return true;
+                }
+                string next = packet.Substring(4 + packetLength);
+                packet = packet.Substring(4, packetLength);
                 string packetName = packet.Split(' ')[0];
                 bool known = true;
                 Console.WriteLine("C>" + Handler.clientObjects.Count);
@@ -135,6 +145,8 @@ namespace Ion.Net
                         known = false;
                         break;
                 }
+                if (next != "")
+                    handle(next, client);
                 return known;
             }
             catch (Exception e)

@@ -13,6 +13,7 @@ namespace Ion.Net
         AsyncCallback ReceiveCallback;
         AsyncCallback SendCallback;
         public UserObject userObject;
+        public string pending = "";
 
         /// <summary>
         /// Handler.hello runs before the first receive is posted, so it happens before any client
