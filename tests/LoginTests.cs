@@ -28,7 +28,7 @@ namespace Ion.Tests
                 client.Expect("HELLO");
                 client.Send("LOGIN " + name + " pw 0");
                 Assert.StartsWith("OBJECTS WORLD 0 lobby_a", client.Next());
-                Assert.StartsWith("HEIGHTMAP", client.Next());
+                Assert.StartsWith("HEIGHTMAP\r0", client.Next());
                 Assert.Equal("USERS\r " + name + " hd-1 3 5 0 hi", client.Next());
                 Assert.Equal("STATUS \r" + name + " 12,27,1,0,0/mod 0/", client.Next());
             }

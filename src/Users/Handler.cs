@@ -135,7 +135,7 @@ namespace Ion.Users
 
                                 String resultMap = databaseClient.ReadString("SELECT heightmap FROM heightmap WHERE model = 'lobby_a'");
                                 client.userObject.roomcache = resultMap;
-                                client.sendData("HEIGHTMAP" + resultMap.Replace(" ", "\r"));
+                                client.sendData("HEIGHTMAP" + '\r' + resultMap.Replace(" ", "\r"));
                                 client.sendData("USERS" + '\r' + " " + newUser.toPublicRoom());
                                 newUser.userx = 12;
                                 newUser.usery = 27;
@@ -636,7 +636,7 @@ namespace Ion.Users
                                 dist = client.userObject.roomcache.Split(' ')[client.userObject.usery].Substring(client.userObject.userx, 1);
                                 dist2 = client.userObject.roomcache.Split(' ')[ToY2].Substring(ToX2, 1);
                                 if (client.userObject.dance == 1)
-                                    client.userObject.sendToRoom("STATUS " + '\r' + client.userObject.name + " " + client.userObject.userx + "," + client.userObject.usery + "," + dist + ",7,7/mv " + ToX2 + "," + ToY2 + "," + dist2 + useradmin + "/dance/");
+                                    client.userObject.sendToRoom("STATUS " + '\r' + client.userObject.name + " " + client.userObject.userx + "," + client.userObject.usery + "," + dist + ",7,7/mv " + ToX2 + "," + ToY2 + "," + dist2 + "/" + useradmin + "dance/");
                                 else
                                     client.userObject.sendToRoom("STATUS " + '\r' + client.userObject.name + " " + client.userObject.userx + "," + client.userObject.usery + "," + dist + ",7,7/mv " + ToX2 + "," + ToY2 + "," + dist2 + "/" + useradmin);
 
@@ -1147,7 +1147,7 @@ namespace Ion.Users
                     String output = "";
                     int newvalue = client.userObject.handcache + 11;
 
-                    DataTable dataTable = databaseClient.ReadDataTable("SELECT id,textname,itemname,itemdesc FROM useritems WHERE user = @user LIMIT " + client.userObject.handcache + "," + newvalue);
+                    DataTable dataTable = databaseClient.ReadDataTable("SELECT id,textname,itemname,itemdesc FROM useritems WHERE user = @user LIMIT " + client.userObject.handcache + ",11");
                     if (dataTable != null)
                     {
                         foreach (DataRow dataRow in dataTable.Rows)
