@@ -75,7 +75,8 @@ namespace Ion.Users
                             break;
 
                         case "action":
-                            client.userObject.sendToRoom("STATUS" + '\r' + client.userObject.name + " " + client.userObject.userx + "," + client.userObject.usery + ",0,2,2/" + msg.Split(' ')[1] + "/");
+                            if (msg.Split(' ').Length > 1)
+                                client.userObject.sendToRoom("STATUS" + '\r' + client.userObject.name + " " + client.userObject.userx + "," + client.userObject.usery + ",0,2,2/" + msg.Split(' ')[1] + "/");
                             break;
 
                         case "moonwalk":

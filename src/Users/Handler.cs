@@ -170,8 +170,11 @@ namespace Ion.Users
                         client.sendData("USEROBJECT" + '\r' + "name=" + name + '\r' + "email=" + client.userObject.email + '\r' + "figure=" + client.userObject.figure + '\r' + "birthday=" + client.userObject.birthday + '\r' + "phonenumber=" + client.userObject.phonenumber + '\r' + "customData=" + client.userObject.mission + '\r' + "had_read_agreement=" + client.userObject.had_read_agreement + '\r' + "sex=" + client.userObject.sex + '\r' + "country=" + client.userObject.country + '\r' + "has_special_rights=" + client.userObject.has_special_rights + '\r' + "badge_type=" + client.userObject.badge + '\r');
                     }
                 }
-                catch
-                { }
+                catch (Exception ex)
+                {
+                    IonEnvironment.getLog().WriteError("Handler->inforetrieve : " + ex.Message);
+                    client.Disconnect();
+                }
             }
         }
 
