@@ -67,12 +67,9 @@ namespace Ion.Net
                     Disconnect();
                 }
 
-                StringBuilder message = new StringBuilder();
-
-                message.Append(Encoding.Default.GetString(dataBuffer, 0, c));
                 var result = Encoding.Default.GetString(dataBuffer, 0, c);
 
-                if (result.ToString() != "")
+                if (result != "")
                 {
                     // CRLF is logged as {13} so that each message stays on one log line.
                     IonEnvironment.getLog().WriteDebug("[]<--[" + index + "] " + result.Replace("\r\n", "{13}"));
@@ -119,7 +116,7 @@ namespace Ion.Net
                 // Encoding.Default is the system code page, the same one ReceivedData uses to
                 // decode.
                 _dataBuffer = Encoding.Default.GetBytes(data);
-                socket.BeginSend(_dataBuffer, 0, _dataBuffer.Length, SocketFlags.None, new AsyncCallback(sentData), null);
+                socket.BeginSend(_dataBuffer, 0, _dataBuffer.Length, SocketFlags.None, SendCallback, null);
             }
             catch { Disconnect(); }
         }
