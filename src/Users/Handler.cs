@@ -484,12 +484,12 @@ namespace Ion.Users
                     }
 
                     //Check Rights
-                    DataTable fv1 = databaseClient.ReadDataTable("SELECT * FROM rights WHERE user = @user LIMIT 1");
+                    DataTable rightsTable = databaseClient.ReadDataTable("SELECT * FROM rights WHERE user = @user LIMIT 1");
 
                     client.userObject.rights = 0;
-                    if (fv1 != null)
+                    if (rightsTable != null)
                     {
-                        foreach (DataRow fvr in fv1.Rows)
+                        foreach (DataRow rightsRow in rightsTable.Rows)
                         {
                             client.userObject.rights = 1;
                             client.sendData("YOUARECONTROLLER");
@@ -504,30 +504,30 @@ namespace Ion.Users
 
                     String list = "";
 
-                    DataTable fv = databaseClient.ReadDataTable("SELECT * FROM roomitems WHERE roomid = @gotoroom");
-                    if (fv != null)
+                    DataTable itemsTable = databaseClient.ReadDataTable("SELECT * FROM roomitems WHERE roomid = @gotoroom");
+                    if (itemsTable != null)
                     {
-                        foreach (DataRow fvr in fv.Rows)
+                        foreach (DataRow itemRow in itemsTable.Rows)
                         {
-                            int fi = (int)fvr["id"];
+                            int itemId = (int)itemRow["id"];
                             String num = "00000000000";
 
-                            for (int ii = 0; ii < fi.ToString().Length; ii++)
+                            for (int ii = 0; ii < itemId.ToString().Length; ii++)
                             {
                                 num += "0";
                             }
 
-                            list = list + '\r' + num + (int)fvr["id"] + "," + (String)fvr["textname"] + " " + (int)fvr["x"] + " " + (int)fvr["y"] + " " + (String)fvr["size"] + " " + (int)fvr["rotate"] + " 0.0 " + (String)fvr["rgb"] + " /" + (String)fvr["itemname"] + "/" + (String)fvr["itemdesc"] + "/";
+                            list = list + '\r' + num + (int)itemRow["id"] + "," + (String)itemRow["textname"] + " " + (int)itemRow["x"] + " " + (int)itemRow["y"] + " " + (String)itemRow["size"] + " " + (int)itemRow["rotate"] + " 0.0 " + (String)itemRow["rgb"] + " /" + (String)itemRow["itemname"] + "/" + (String)itemRow["itemdesc"] + "/";
                         }
                     }
                     client.sendData("ACTIVE_OBJECTS " + list);
                     client.sendData("ITEMS " + '\r' + "6663" + '\t' + "poster" + '\t' + " " + '\t' + "frontwall 6.9999,6.3500/21");
 
-                    DataTable dc = databaseClient.ReadDataTable("SELECT name,figure,customData FROM users WHERE inroom = @gotoroom AND name != @user");
-                    if (dc == null)
+                    DataTable usersTable = databaseClient.ReadDataTable("SELECT name,figure,customData FROM users WHERE inroom = @gotoroom AND name != @user");
+                    if (usersTable == null)
                         return;
 
-                    foreach (DataRow row in dc.Rows)
+                    foreach (DataRow row in usersTable.Rows)
                     {
                         client.sendData("USERS" + '\r' + " " + (String)row["name"] + " " + row["figure"].ToString().Replace("figure=", "") + " 3 5 0 " + (String)row["customData"]);
                     }
