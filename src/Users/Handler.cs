@@ -738,76 +738,76 @@ namespace Ion.Users
                                 client.userObject.userrx = 4;
                                 client.userObject.userry = 4;
                             }
-                            int hand1 = 0;
-                            int hand2 = 0;
+                            int moonwalkrx = 0;
+                            int moonwalkry = 0;
                             if (client.userObject.userrx == 0)
                             {
-                                hand1 = 4;
+                                moonwalkrx = 4;
                             }
                             if (client.userObject.userrx == 1)
                             {
-                                hand1 = 7;
+                                moonwalkrx = 7;
                             }
                             if (client.userObject.userrx == 2)
                             {
-                                hand1 = 6;
+                                moonwalkrx = 6;
                             }
                             if (client.userObject.userrx == 3)
                             {
-                                hand1 = 5;
+                                moonwalkrx = 5;
                             }
                             if (client.userObject.userrx == 5)
                             {
-                                hand1 = 3;
+                                moonwalkrx = 3;
                             }
                             if (client.userObject.userrx == 6)
                             {
-                                hand1 = 2;
+                                moonwalkrx = 2;
                             }
                             if (client.userObject.userrx == 7)
                             {
-                                hand1 = 1;
+                                moonwalkrx = 1;
                             }
                             if (client.userObject.userrx == 4)
                             {
-                                hand1 = 0;
+                                moonwalkrx = 0;
                             }
                             if (client.userObject.userry == 0)
                             {
-                                hand2 = 4;
+                                moonwalkry = 4;
                             }
                             if (client.userObject.userry == 1)
                             {
-                                hand2 = 7;
+                                moonwalkry = 7;
                             }
                             if (client.userObject.userry == 2)
                             {
-                                hand2 = 6;
+                                moonwalkry = 6;
                             }
                             if (client.userObject.userry == 3)
                             {
-                                hand2 = 5;
+                                moonwalkry = 5;
                             }
                             if (client.userObject.userry == 5)
                             {
-                                hand2 = 3;
+                                moonwalkry = 3;
                             }
                             if (client.userObject.userry == 6)
                             {
-                                hand2 = 2;
+                                moonwalkry = 2;
                             }
                             if (client.userObject.userry == 7)
                             {
-                                hand2 = 1;
+                                moonwalkry = 1;
                             }
                             if (client.userObject.userry == 4)
                             {
-                                hand2 = 0;
+                                moonwalkry = 0;
                             }
                             if (client.userObject.dance == 1)
-                                client.userObject.sendToRoom("STATUS " + '\r' + client.userObject.name + " " + client.userObject.userx + "," + client.userObject.usery + "," + client.userObject.userz + "," + hand1 + "," + hand2 + "/" + useradmin + "dance/");
+                                client.userObject.sendToRoom("STATUS " + '\r' + client.userObject.name + " " + client.userObject.userx + "," + client.userObject.usery + "," + client.userObject.userz + "," + moonwalkrx + "," + moonwalkry + "/" + useradmin + "dance/");
                             else
-                                client.userObject.sendToRoom("STATUS " + '\r' + client.userObject.name + " " + client.userObject.userx + "," + client.userObject.usery + "," + client.userObject.userz + "," + hand1 + "," + hand2 + "/" + useradmin);
+                                client.userObject.sendToRoom("STATUS " + '\r' + client.userObject.name + " " + client.userObject.userx + "," + client.userObject.usery + "," + client.userObject.userz + "," + moonwalkrx + "," + moonwalkry + "/" + useradmin);
 
                         }
                         else
